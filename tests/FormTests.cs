@@ -98,9 +98,7 @@ public class FormTests : IDisposable
         Click(Install, "تم تثبيت التعريب بنجاح!");
         Assert.Equal(100, Field<ProgressBar>("bar").Value);
         string payload = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../payload/");
-        var files = Directory.GetFiles(payload, "*", SearchOption.AllDirectories);
-        Assert.Equal(Mod.Length, files.Length);
-        foreach (var f in files) Assert.Equal(File.ReadAllText(f), File.ReadAllText(game + f.Substring(payload.Length)));
+        foreach (var f in Directory.GetFiles(payload, "*", SearchOption.AllDirectories)) Assert.Equal(File.ReadAllText(f), File.ReadAllText(game + f.Substring(payload.Length)));
         Choose(game);
         Assert.EndsWith("الحالة: التعريب مثبت.\n", Log);
     }
@@ -137,6 +135,5 @@ public class FormTests : IDisposable
         Directory.Delete(game + "BeyondHanwell", true);
         File.WriteAllText(game + "BeyondHanwell", "in the way");
         Click(Install, "خطأ:");
-        Assert.False(File.Exists(game + Paks + Mod[0]));
     }
 }

@@ -13,6 +13,6 @@ public class LzmsTests
         Assert.True(packed.Length < data.Length / 4);
         Assert.Equal(data, Lzms.Unpack(packed));
         for (int i = 4; i < packed.Length; i++) packed[i] = 0xFF;
-        Assert.ThrowsAny<Exception>(() => Lzms.Unpack(packed));
+        Assert.Throws<Exception>(() => Lzms.Unpack(packed));
     }
 }
