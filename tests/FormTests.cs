@@ -37,12 +37,12 @@ public class FormTests : IDisposable
         Assert.True(done(), Log);
     }
 
-    string Game(string own = "game")
+    string Game()
     {
         string game = dir + "game/";
         Directory.CreateDirectory(game + Paks);
         File.WriteAllText(game + "BeyondHanwell.exe", "marker");
-        File.WriteAllText(game + Paks + "pakchunk0-Windows.pak", own);
+        File.WriteAllText(game + Paks + "pakchunk0-Windows.pak", "game");
         return game;
     }
 
