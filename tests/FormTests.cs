@@ -75,8 +75,7 @@ public class FormTests : IDisposable
         File.WriteAllText(game + "BeyondHanwell.exe", "marker");
         Directory.CreateDirectory(dir + "steam/steamapps");
         File.WriteAllText(dir + "steam/steamapps/libraryfolders.vdf", "\"libraryfolders\"\n{\n\t\"1\"\n\t{\n\t\t\"path\"\t\t\"" + dir + "library\"\n\t}\n}\n");
-        const string key = @"HKEY_CURRENT_USER\Software\Valve\Steam";
-        Registry.SetValue(key, "SteamPath", dir + "steam");
+        Registry.SetValue(@"HKEY_CURRENT_USER\Software\Valve\Steam", "SteamPath", dir + "steam");
         try { Click(form.Controls.OfType<Button>().Single(b => b.Text == "بحث تلقائي"), "الحالة: التعريب غير مثبت."); }
         finally { Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam", true).DeleteValue("SteamPath"); }
         Assert.Equal(Path.GetFullPath(game), Path.GetFullPath(Field<TextBox>("path").Text.Replace('\\', '/') + "/"));
@@ -107,6 +106,7 @@ public class FormTests : IDisposable
     public void RemoveDeletesOnlyTheTranslationsFiles()
     {
         string game = Game();
+        // The first of the four is missing, so remove must skip it.
         foreach (var f in Mod.Skip(1)) File.WriteAllText(game + Paks + f, "mod");
         Choose(game);
         Click(Field<Button>("bRemove"), "تمت إزالة التعريب.");
