@@ -34,9 +34,9 @@ public static class Lzms
                 throw new Exception("compress " + Marshal.GetLastWin32Error());
             // Packed layout: a 4-byte original length in machine byte order, then the compressed
             // stream. For example, 1000 bytes that compress to 300 give 304 bytes.
-            var result = new byte[(int)(uint)ol + 4];
+            var result = new byte[(int)ol + 4];
             Buffer.BlockCopy(BitConverter.GetBytes(data.Length), 0, result, 0, 4); // decompressed size
-            Buffer.BlockCopy(outb, 0, result, 4, (int)(uint)ol);
+            Buffer.BlockCopy(outb, 0, result, 4, (int)ol);
             return result;
         }
         finally { CloseCompressor(c); }
