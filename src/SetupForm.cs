@@ -125,9 +125,7 @@ class SetupForm : Form
         // The first root whose candidate folder holds the marker wins.
         foreach (string r in roots.Distinct(StringComparer.OrdinalIgnoreCase))
         {
-            string p1 = Path.Combine(r, @"steamapps\common\Beyond Hanwell");
-            string p2 = Path.Combine(r, GameFolder);
-            foreach (var c in new[] { p1, p2 })
+            foreach (var c in new[] { Path.Combine(r, @"steamapps\common\" + GameFolder), Path.Combine(r, GameFolder) })
                 if (File.Exists(Path.Combine(c, Marker))) { path.Text = c; Log("تم العثور على اللعبة: " + c, Color.LightGreen); Check(); return; }
         }
         Log("لم أجد اللعبة تلقائياً. اضغط \"استعراض\" واختر مجلدها.", Color.Orange);
