@@ -138,8 +138,8 @@ class SetupForm : Form
     {
         if (!Valid()) { Log("هذا المجلد لا يحتوي على اللعبة.", Color.Orange); return; }
         // The installed state is judged only by whether this one pak file exists.
-        bool had = File.Exists(Path.Combine(Root(), @"BeyondHanwell\Content\Paks\pakchunk99-Windows_P.pak"));
-        Log(had ? "الحالة: التعريب مثبت." : "الحالة: التعريب غير مثبت.");
+        bool installed = File.Exists(Path.Combine(Root(), @"BeyondHanwell\Content\Paks\pakchunk99-Windows_P.pak"));
+        Log(installed ? "الحالة: التعريب مثبت." : "الحالة: التعريب غير مثبت.");
     }
 
     // ---- actions ----
